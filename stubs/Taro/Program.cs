@@ -12,7 +12,7 @@ namespace TaroStandIn
 {
     static class Program
     {
-        static int Main(string[] args)
+        static void Main(string[] args)
         {
             if (args.Length == 1 && args[0] == "/install")
             {
@@ -41,12 +41,6 @@ namespace TaroStandIn
             {
                 Console.WriteLine("opened " + args[0]);
             }
-            else
-            {
-                Console.Error.WriteLine("usage: taro33.exe /install | /M/\"<macro>\" \"<document>\" | \"<document>\"");
-                return 1;
-            }
-            return 0;
         }
     }
 }
