@@ -132,6 +132,7 @@ namespace SupportTaro
                     // The folder comes from the winning value, and the exe name is rebuilt from
                     // its number.
                     TaroExe= (string)cr.GetValue(maxvname) + "\\taro"+numcount.ToString()+".exe";
+                    cr.Close();
                 }
                 String inDir = (String)Microsoft.Win32.Registry.GetValue(c_regAddinManagerKey, c_regAddinFolderEntry, "");
                 String inEJfile = (String)Microsoft.Win32.Registry.GetValue(c_regAddinManagerKey, c_regTaro_EJEntry, "");
@@ -283,6 +284,7 @@ namespace SupportTaro
             try
             {
                 m_bDone = false;
+                totalsize = 2;
                 SetCurrentLanguagePair(sEnginePair);
                 SetCurrentStyle(sEnginePref);
                 SetPreference();
@@ -330,20 +332,34 @@ namespace SupportTaro
                         p.StartInfo.Arguments = "/M/\"" + TaroAddin + "\" \"" + m_strDestFile + '"';
                         p.Exited += p_Exited;
                         p.Start();
-                    };
-                    TaroTimer.Start();
-                    // Polls the same timestamp until it changes. m_bDone is set before Done so
-                    // that the loop exits.
-                    while (!m_bDone)
-                    {
-                        String strLastWrite = File.GetLastWriteTime(m_strDestFile).ToString();
-                        if (LastWriteTime != strLastWrite)
+                        TaroTimer.Start();
+                        // Polls the same timestamp until it changes, the user cancels or the word
+                        // processor closes without writing. m_bDone is set before Done so that the
+                        // loop exits.
+                        while (!m_bDone)
                         {
-                            m_bDone = true;
-                            Done(1);
-                            break;
+                            Boolean bExited = p.HasExited;
+                            String strLastWrite = File.GetLastWriteTime(m_strDestFile).ToString();
+                            if (LastWriteTime != strLastWrite)
+                            {
+                                m_bDone = true;
+                                Done(1);
+                                break;
+                            }
+                            Boolean bCancel = IsCancel();
+                            if (bCancel || bExited)
+                            {
+                                if (bCancel)
+                                {
+                                    Canceled();
+                                }
+                                m_bDone = true;
+                                Done(0);
+                                break;
+                            }
                         }
-                    }
+                        TaroTimer.Stop();
+                    };
             }
             catch (Exception ex)
             {
@@ -404,7 +420,7 @@ namespace SupportTaro
         //[構文]
         public void Canceled() 
         {
-            // Zero here makes later NoteTotalSize and NoteProcessed calls report 0 instead of 2.
+            // Zero here makes the rest of this translation report 0 instead of 2.
             totalsize = 0;
             IsCanceled = false;
         }

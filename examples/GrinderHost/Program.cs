@@ -1,7 +1,6 @@
 // Example host: does the batch translator's part, loading the add-in and translating one document.
 //   GrinderHost <input> <output> <pair> <style> [open]
 using System;
-using System.Windows.Threading;
 using GrinderLib;
 using SupportTaro;
 
@@ -9,11 +8,7 @@ namespace GrinderHost
 {
     class PrintingProgress : IGrinderProgress
     {
-        public int IsCancel()
-        {
-            Console.WriteLine("IsCancel 0");
-            return 0;
-        }
+        public int IsCancel() { return 0; }
 
         public void NoteTotalSize(int size) { Console.WriteLine("NoteTotalSize " + size); }
 
@@ -36,12 +31,6 @@ namespace GrinderHost
             addin.Init();
             addin.TranslateTaroDocumet(args[0], args[1], args[2], args[3], new PrintingProgress(),
                                        args.Length > 4 && args[4] == "open");
-            // As the translator's window loop would, run the dispatcher for about a second so that
-            // the add-in's timer check runs.
-            var frame = new DispatcherFrame();
-            new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Normal,
-                                (s, e) => frame.Continue = false, Dispatcher.CurrentDispatcher).Start();
-            Dispatcher.PushFrame(frame);
             addin.Term();
             return 0;
         }

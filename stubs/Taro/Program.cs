@@ -2,7 +2,8 @@
 //   taro33.exe /install                  registers this folder as the word processor's and the macro folder,
 //                                        as the installers of the word processor and the add-in manager would
 //   taro33.exe /M/"<macro>" "<document>"  as the translation macro: appends a line naming the macro and the
-//                                        language pair that the add-in handed on, and saves the document
+//                                        language pair that the add-in handed on, and saves the document;
+//                                        with no language pair it closes without saving
 //   taro33.exe "<document>"              says that it opened the document
 using System;
 using System.IO;
@@ -34,7 +35,10 @@ namespace TaroStandIn
                 using (RegistryKey cr = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\DalleTia_Corp\KoryaV20P\AddinManager\IchiTaro"))
                 {
                     String pair = (String)cr?.GetValue("TransEnginePair");
-                    File.AppendAllText(args[1], "translated by macro " + args[0].Substring(3) + " with pair " + pair + Environment.NewLine);
+                    if (!String.IsNullOrEmpty(pair))
+                    {
+                        File.AppendAllText(args[1], "translated by macro " + args[0].Substring(3) + " with pair " + pair + Environment.NewLine);
+                    }
                 }
             }
             else if (args.Length == 1)

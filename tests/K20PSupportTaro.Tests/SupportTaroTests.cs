@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using System.Windows.Threading;
 using GrinderLib;
 using Microsoft.Win32;
 using Xunit;
@@ -20,7 +19,7 @@ namespace SupportTaro.Tests
         public readonly List<String> Calls = new List<String>();
         public int Cancel;
 
-        public int IsCancel() { Calls.Add("IsCancel"); return Cancel; }
+        public int IsCancel() { return Cancel; }
         public void NoteTotalSize(int size) { Calls.Add("NoteTotalSize " + size); }
         public void NoteProcessed(int size) { Calls.Add("NoteProcessed " + size); }
         public void Done(int result) { Calls.Add("Done " + result); }
@@ -135,23 +134,22 @@ namespace SupportTaro.Tests
         }
 
         [Fact]
-        public void TimerCheckConsultsCancelAndReportsAgain()
+        public void EndsWhenTheWordProcessorClosesWithoutWritingOrTheUserCancels()
         {
-            var progress = new RecordingProgress { Cancel = 1 };
+            // With no language pair, the word processor stand-in closes without writing.
+            var unwritten = new RecordingProgress();
+            var canceled = new RecordingProgress { Cancel = 1 };
             String input = Document("doc.jtd", "document\n");
             RunJob(() =>
             {
                 var addin = new SupportTaroClass();
                 addin.Init();
-                addin.TranslateTaroDocumet(input, Path.Combine(dir, "out.jtd"), "EJ", "style", progress, false);
-                progress.Calls.Clear();
-                var frame = new DispatcherFrame();
-                new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Normal,
-                                    (s, e) => frame.Continue = false, Dispatcher.CurrentDispatcher).Start();
-                Dispatcher.PushFrame(frame);
+                addin.TranslateTaroDocumet(input, Path.Combine(dir, "out1.jtd"), "", "style", unwritten, false);
+                addin.TranslateTaroDocumet(input, Path.Combine(dir, "out2.jtd"), "", "style", canceled, false);
                 addin.Term();
             });
-            Assert.Equal(new[] { "IsCancel", "NoteProcessed 0", "Done 1" }, progress.Calls);
+            Assert.Equal(new[] { "NoteTotalSize 2", "NoteProcessed 2", "Done 0" }, unwritten.Calls);
+            Assert.Equal(new[] { "NoteTotalSize 2", "NoteProcessed 0", "Done 0" }, canceled.Calls);
         }
 
         [Fact]
