@@ -258,7 +258,7 @@ namespace SupportTaro
                 {
                     // IsCancel() returning 1 means cancel. Without a progress object, the
                     // operation is never treated as canceled.
-                    bCancel = (fGrinderProgress.IsCancel() == 1) ? true : false;
+                    bCancel = fGrinderProgress.IsCancel() == 1;
                 }
                 IsCanceled = bCancel;
                 return bCancel;
@@ -306,10 +306,6 @@ namespace SupportTaro
                     // Baseline timestamp of the freshly copied output. The macro's write is
                     // detected as a change from this value.
                     LastWriteTime = File.GetLastWriteTime(m_strDestFile).ToString();
-                    String TaroAddin;
-
-                    TaroAddin = Taro_EJ;
-
                     try
                     {
                         RegistryKey cr = Registry.CurrentUser.CreateSubKey(c_regAddinManagerIchiTaroKey);
@@ -329,7 +325,7 @@ namespace SupportTaro
                         p.StartInfo.FileName = TaroExe;
                         // Produces /M/"<add-in path>" "<output path>". The quotes keep paths with
                         // spaces intact.
-                        p.StartInfo.Arguments = "/M/\"" + TaroAddin + "\" \"" + m_strDestFile + '"';
+                        p.StartInfo.Arguments = "/M/\"" + Taro_EJ + "\" \"" + m_strDestFile + '"';
                         p.Exited += p_Exited;
                         p.Start();
                         TaroTimer.Start();
