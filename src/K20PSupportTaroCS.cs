@@ -63,7 +63,7 @@ namespace SupportTaro
         private IGrinderProgress fGrinderProgress;
         private String m_strSourceFile;
         private String m_strDestFile;
-        private Boolean m_bOpend;
+        private Boolean m_bOpen;
         private Boolean m_bDone;
         private int totalsize = 2;
         private Boolean IsCanceled;
@@ -289,7 +289,7 @@ namespace SupportTaro
                 SetCurrentStyle(sEnginePref);
                 SetPreference();
                 SetProgressObject(pProgress);
-                m_bOpend = bOpen;
+                m_bOpen = bOpen;
                 fGrinderProgress = pProgress;
                 m_strDestFile = sOutputName;
                 if (sInputName.Length != 0 && sOutputName.Length != 0)
@@ -315,9 +315,9 @@ namespace SupportTaro
                         cr.Close();
                        
                     }
-                    catch (Exception regex)
+                    catch (Exception regException)
                     {
-                        throw regex;
+                        throw regException;
                     }
                     
                     using (var p = new Process())
@@ -393,7 +393,7 @@ namespace SupportTaro
         //[構文]
         private void Done(int result)
         {
-            if (m_bOpend && result == 1)
+            if (m_bOpen && result == 1)
             {
                     using (var p = new Process())
                     {
@@ -403,7 +403,7 @@ namespace SupportTaro
                     };
                     // Cleared after the first open, so the document is launched only once even if
                     // Done runs again from the timer, the Exited handler or the polling loop.
-                    m_bOpend = false;
+                    m_bOpen = false;
             }
 
             if (null != fGrinderProgress)
